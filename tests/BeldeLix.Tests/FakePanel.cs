@@ -1,0 +1,76 @@
+/*
+ * Test helper: an HTTP listener on localhost that plays the web panel for the agent. It answers
+ * GET with TasksJson and POST with new_devices 0, and keeps the first posted agent_report body.
+ * Agent.Start writes agent_config.ini where LoadConfig reads it and builds the agent as Program does.
+ */
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BeldeLix.Tests
+{
+    internal sealed class FakePanel : IDisposable
+    {
+        private readonly HttpListener listener = new HttpListener();
+        private readonly TaskCompletionSource<string> report = new TaskCompletionSource<string>();
+        public readonly string Url;
+        public string TasksJson = "{\"devices\":[]}";
+
+        public FakePanel(int port = 0)
+        {
+            Url = "http://localhost:" + (port == 0 ? FreePort() : port) + "/";
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            Task.Run(Serve);
+        }
+
+        public static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public bool Reported => report.Task.IsCompleted;
+
+        public string WaitReport()
+        {
+            Assert.True(report.Task.Wait(20000), "agent_report gelmedi");
+            return report.Task.Result;
+        }
+
+        private async Task Serve()
+        {
+            while (true)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await listener.GetContextAsync(); } catch { return; }
+                bool post = ctx.Request.HttpMethod == "POST";
+                string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                byte[] answer = Encoding.UTF8.GetBytes(post ? "{\"success\":true,\"new_devices\":0}" : TasksJson);
+                ctx.Response.OutputStream.Write(answer, 0, answer.Length);
+                ctx.Response.Close();
+                if (post) report.TrySetResult(body);
+            }
+        }
+
+        public void Dispose() => listener.Close();
+    }
+
+    internal static class Agent
+    {
+        public static AgentAppContext Start(string ini)
+        {
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "agent_config.ini"), ini);
+            return new AgentAppContext();
+        }
+    }
+}
