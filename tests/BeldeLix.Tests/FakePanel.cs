@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -70,6 +71,8 @@ namespace BeldeLix.Tests
         public static AgentAppContext Start(string ini)
         {
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "agent_config.ini"), ini);
+            // The test thread has no message loop to run a WinForms context's posted continuations.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             return new AgentAppContext();
         }
     }
