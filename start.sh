@@ -1,6 +1,6 @@
 #!/bin/sh
 # Starts the agent here, headless: the Run key that Windows always has (Mono's registry lacks it),
-# the web panel stand-in on localhost:8080, then Xvfb on $AGENT_DISPLAY (default :99) with a
+# the web panel stand-in on localhost:8080, stubs/ first on PATH for arp, then Xvfb on $AGENT_DISPLAY (default :99) with a
 # window manager and a system tray, and the agent in it.
 set -e
 cd "$(dirname "$0")"
@@ -14,4 +14,4 @@ sleep 1
 openbox & pids="$pids $!"
 trayer --edge top --align right --widthtype request --height 24 & pids="$pids $!"
 sleep 1
-mono src/bin/Debug/net48/BeldeLix.exe
+PATH="$PWD/stubs:$PATH" mono src/bin/Debug/net48/BeldeLix.exe
