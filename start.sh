@@ -1,7 +1,7 @@
 #!/bin/sh
 # Starts the agent here, headless: the Run key that Windows always has (Mono's registry lacks it),
-# the web panel stand-in on localhost:8080, stubs/ first on PATH for arp, then Xvfb on $AGENT_DISPLAY (default :99) with a
-# window manager and a system tray, and the agent in it.
+# the web panel stand-in on localhost:8080, stubs/ first on PATH for arp, then Xvfb on
+# $AGENT_DISPLAY (default :99) with a window manager and a system tray, and the agent in it.
 set -e
 cd "$(dirname "$0")"
 mkdir -p "$HOME/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run"

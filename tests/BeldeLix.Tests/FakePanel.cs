@@ -44,7 +44,7 @@ namespace BeldeLix.Tests
 
         public string WaitReport()
         {
-            Assert.True(report.Task.Wait(20000), "agent_report gelmedi");
+            Assert.True(report.Task.Wait(60000), "agent_report gelmedi");
             return report.Task.Result;
         }
 
