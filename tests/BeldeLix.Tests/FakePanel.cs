@@ -1,13 +1,17 @@
 /*
  * Test helper: an HTTP listener on localhost that plays the web panel for the agent. It answers
- * GET with TasksJson and POST with new_devices 0, and keeps the first posted agent_report body.
- * Agent.Start writes agent_config.ini where LoadConfig reads it and builds the agent as Program does.
+ * GET with TasksJson and POST with new_devices 0, keeps the first posted agent_report body and
+ * counts the reports. Agent.Start writes agent_config.ini where LoadConfig reads it and builds the
+ * agent as Program does; Agent also reaches the agent's private fields and clicks its tray menu.
  */
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -22,6 +26,7 @@ namespace BeldeLix.Tests
         private readonly TaskCompletionSource<string> report = new TaskCompletionSource<string>();
         public readonly string Url;
         public string TasksJson = "{\"devices\":[]}";
+        public int Reports;
 
         public FakePanel(int port = 0)
         {
@@ -59,7 +64,9 @@ namespace BeldeLix.Tests
                 byte[] answer = Encoding.UTF8.GetBytes(post ? "{\"success\":true,\"new_devices\":0}" : TasksJson);
                 ctx.Response.OutputStream.Write(answer, 0, answer.Length);
                 ctx.Response.Close();
-                if (post) report.TrySetResult(body);
+                if (!post) continue;
+                Interlocked.Increment(ref Reports);
+                report.TrySetResult(body);
             }
         }
 
@@ -74,6 +81,27 @@ namespace BeldeLix.Tests
             // The test thread has no message loop to run a WinForms context's posted continuations.
             WindowsFormsSynchronizationContext.AutoInstall = false;
             return new AgentAppContext();
+        }
+
+        /// <summary>Starts the agent against the panel and waits until its startup cycle has ended.</summary>
+        public static AgentAppContext StartAndWaitCycle(FakePanel panel)
+        {
+            AgentAppContext agent = Start("api_url=" + panel.Url + "api.php\n");
+            panel.WaitReport();
+            WaitUntil(() => !Field<bool>(agent, "isScanning"), "ilk tarama bitmedi");
+            return agent;
+        }
+
+        public static T Field<T>(object owner, string name) =>
+            (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+
+        public static void Click(AgentAppContext agent, string text) =>
+            Field<NotifyIcon>(agent, "trayIcon").ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == text).PerformClick();
+
+        public static void WaitUntil(Func<bool> done, string message)
+        {
+            for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
+            Assert.True(done(), message);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -9,11 +10,16 @@ namespace BeldeLix.Tests
 
         private static object RunValue() => Registry.GetValue(RunKey, "BeldeLix", null);
 
-        [Fact]
-        public void InstallUninstallAndEnsureAutoStart()
+        private static void ClearRunValue()
         {
             Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run").Dispose();
             RegistryHelper.Uninstall();
+        }
+
+        [Fact]
+        public void InstallUninstallAndEnsureAutoStart()
+        {
+            ClearRunValue();
 
             RegistryHelper.Install("/opt/Ajan Dizini/BeldeLix.exe");
             Assert.Equal("\"/opt/Ajan Dizini/BeldeLix.exe\"", RunValue());
@@ -27,6 +33,27 @@ namespace BeldeLix.Tests
             RegistryHelper.EnsureAutoStart("/opt/BeldeLix.exe");
             Assert.Equal("\"/baska/yer.exe\"", RunValue());
             RegistryHelper.Uninstall();
+        }
+
+        [Fact]
+        public void AutoStartToggleFromTrayAndForm()
+        {
+            ClearRunValue();
+            string value = "\"" + typeof(AgentAppContext).Assembly.Location + "\"";
+            using (FakePanel panel = new FakePanel())
+            {
+                AgentAppContext agent = Agent.StartAndWaitCycle(panel);
+                Agent.Click(agent, "✔ Windows Açılışında Başlat (Regedit)");
+                Assert.Equal(value, RunValue());
+                Agent.Click(agent, "✔ Windows Açılışında Başlat (Regedit)");
+                Assert.Null(RunValue());
+
+                CheckBox box = Agent.Field<CheckBox>(Agent.Field<AgentForm>(agent, "mainForm"), "chkRegedit");
+                box.Checked = true;
+                Assert.Equal(value, RunValue());
+                box.Checked = false;
+                Assert.Null(RunValue());
+            }
         }
     }
 }
