@@ -42,6 +42,8 @@ namespace BeldeLix
         private NotifyIcon trayIcon;
         private AgentForm mainForm;
         private Timer scanTimer;
+        // The UI thread's context, through which a worker thread changes scanTimer.
+        private System.Threading.SynchronizationContext uiContext;
         /// <summary>
         /// Set at the start of RunScanCycle and cleared in its finally block, so a tick, menu click
         /// or startup run that arrives mid-cycle returns at once instead of starting a second
@@ -97,6 +99,8 @@ namespace BeldeLix
             // Created now but not shown, so log lines and stats from the first cycle have a form
             // to land in. ShowMainForm displays it later.
             mainForm = new AgentForm(this);
+            // Creating the first control has installed WinForms' context on this thread.
+            uiContext = System.Threading.SynchronizationContext.Current;
 
             // Ping / Tarama Zamanlayıcısı
             scanTimer = new Timer();
@@ -243,11 +247,12 @@ namespace BeldeLix
                         Match intervalMatch = Regex.Match(json, @"""interval""\s*:\s*(\d+)");
                         // The first interval match anywhere in the reply wins. A server value of
                         // 10 sets IntervalSeconds to 10 and the timer to 10000 ms; a value of 3 is
-                        // stored as 3, but the timer gets 5000 ms.
+                        // stored as 3, but the timer gets 5000 ms. The timer is changed on the UI
+                        // thread, which owns it.
                         if (intervalMatch.Success && int.TryParse(intervalMatch.Groups[1].Value, out int serverInterval))
                         {
                             IntervalSeconds = serverInterval;
-                            if (scanTimer != null) scanTimer.Interval = Math.Max(5, IntervalSeconds) * 1000;
+                            if (scanTimer != null) uiContext.Post(_ => scanTimer.Interval = Math.Max(5, IntervalSeconds) * 1000, null);
                         }
 
                         MatchCollection matches = Regex.Matches(json, @"\{\s*""id""\s*:\s*(\d+)\s*,\s*""name""\s*:\s*""([^""]*)""\s*,\s*""ip_address""\s*:\s*""([^""]*)""\s*,\s*""mac_address""\s*:\s*""([^""]*)""\s*\}");

@@ -13,11 +13,12 @@ namespace BeldeLix.Tests
                 panel.TasksJson = "{\"interval\":12,\"devices\":[" +
                     "{\"id\":1,\"name\":\"Yerel\",\"ip_address\":\"127.0.0.1\",\"mac_address\":\"\"}," +
                     "{\"id\":2,\"name\":\"Yok\",\"ip_address\":\"cihaz-yok.invalid\",\"mac_address\":\"\"}]}";
-                Agent.Start("api_url=" + panel.Url + "api.php\ninterval=30\n");
+                AgentAppContext agent = Agent.Start("api_url=" + panel.Url + "api.php\ninterval=30\n");
                 string report = panel.WaitReport();
                 Assert.Matches(@"\{""id"":1,""status"":""online"",""latency"":\d+\.\d\}", report);
                 Assert.Contains("{\"id\":2,\"status\":\"offline\",\"latency\":null}", report);
                 Assert.Equal(12, AgentAppContext.IntervalSeconds);
+                Agent.WaitUntil(() => Agent.Field<System.Windows.Forms.Timer>(agent, "scanTimer").Interval == 12000, "zamanlayıcı 12 sn olmadı");
             }
         }
 
